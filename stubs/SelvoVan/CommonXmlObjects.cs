@@ -76,11 +76,11 @@ namespace SelvoVan.CommonXmlObjects
     }
 
     /// <summary>
-    /// &lt;error&gt;&lt;code&gt;…&lt;/code&gt;&lt;message&gt;…&lt;/message&gt;&lt;/error&gt;
+    /// A document with a &lt;code&gt; and a &lt;message&gt;: an error or a command status.
     /// </summary>
-    public class XmlErrorObject : XmlObject
+    public abstract class CodeAndMessageObject : XmlObject
     {
-        public XmlErrorObject(XElement element) : base(element)
+        protected CodeAndMessageObject(XElement element) : base(element)
         {
         }
 
@@ -95,23 +95,17 @@ namespace SelvoVan.CommonXmlObjects
         }
     }
 
-    /// <summary>
-    /// &lt;commandStatus&gt;&lt;code&gt;…&lt;/code&gt;&lt;message&gt;…&lt;/message&gt;&lt;/commandStatus&gt;
-    /// </summary>
-    public class CommandStatus : XmlObject, ICommandStatus
+    public class XmlErrorObject : CodeAndMessageObject
+    {
+        public XmlErrorObject(XElement element) : base(element)
+        {
+        }
+    }
+
+    public class CommandStatus : CodeAndMessageObject, ICommandStatus
     {
         public CommandStatus(XElement element) : base(element)
         {
-        }
-
-        public int Code
-        {
-            get { return (int)this.Element.Element("code"); }
-        }
-
-        public string Message
-        {
-            get { return (string)this.Element.Element("message"); }
         }
     }
 
