@@ -214,9 +214,11 @@ namespace SelvoVan.AWPISHttpSocket.AWPISHttpSocket
             get
             {
                 System.DateTime now = System.DateTime.MinValue;
+                bool owned = false;
                 try
                 {
-                    if (this.mutexKeepAliveTime.WaitOne(System.TimeSpan.FromSeconds(10.0), false))
+                    owned = this.mutexKeepAliveTime.WaitOne(System.TimeSpan.FromSeconds(10.0), false);
+                    if (owned)
                     {
                         now = this.latestKeepAlive;
                     }
@@ -228,17 +230,21 @@ namespace SelvoVan.AWPISHttpSocket.AWPISHttpSocket
                 }
                 finally
                 {
-                    // ReleaseMutex runs even when WaitOne timed out, and the mutex is then not
-                    // owned by this thread.
-                    this.mutexKeepAliveTime.ReleaseMutex();
+                    // Only a wait that succeeded owns the mutex and may release it.
+                    if (owned)
+                    {
+                        this.mutexKeepAliveTime.ReleaseMutex();
+                    }
                 }
                 return now;
             }
             set
             {
+                bool owned = false;
                 try
                 {
-                    if (this.mutexKeepAliveTime.WaitOne(System.TimeSpan.FromSeconds(10.0), false))
+                    owned = this.mutexKeepAliveTime.WaitOne(System.TimeSpan.FromSeconds(10.0), false);
+                    if (owned)
                     {
                         this.latestKeepAlive = value;
                         var hostNameOrAddress = this.reconnectingSocket.HostNameOrAddress;
@@ -252,7 +258,10 @@ namespace SelvoVan.AWPISHttpSocket.AWPISHttpSocket
                 }
                 finally
                 {
-                    this.mutexKeepAliveTime.ReleaseMutex();
+                    if (owned)
+                    {
+                        this.mutexKeepAliveTime.ReleaseMutex();
+                    }
                 }
             }
         }
@@ -304,11 +313,15 @@ namespace SelvoVan.AWPISHttpSocket.AWPISHttpSocket
                     this.mutexKeepAliveTime = new System.Threading.Mutex(false);
                 }
                 this.keepAliveMonitorTimer.Start();
-                // The Accept-Language value comes from the registry "language" entry. It falls
-                // back to en-US when the key or the value is absent.
+                // The Accept-Language value comes from the registry "language" entry, opened only
+                // for reading. It falls back to en-US when the key or the value is absent.
                 Microsoft.Win32.RegistryKey localMachine = Microsoft.Win32.Registry.LocalMachine;
-                localMachine = localMachine.OpenSubKey(@"SOFTWARE\selvovan\Active Alert", true);
+                localMachine = localMachine.OpenSubKey(@"SOFTWARE\selvovan\Active Alert", false);
                 string languageName = localMachine == null ? "en-US" : localMachine.GetValue("language", (object)"en-US").ToString();
+                if (localMachine != null)
+                {
+                    localMachine.Close();
+                }
                 // Header lines end in CRLF and a blank line closes the request. The authorization
                 // line is built for the server host, not for the local machine name sent as Host.
                 string data = this.CreateConnectionString() + "\r\n" 

@@ -21,12 +21,14 @@ namespace SelvoVan.AWPISHttpSocket.AWPISHttpSocket
         private System.Threading.ManualResetEvent testComplete = new System.Threading.ManualResetEvent(false);
         private TestResultsEventArgs results;
         private CultureInfo cultureInfo;
+        private CultureInfo uiCultureInfo;
 
         internal TestResultsEventArgs DoTest(string objectLibraryDirectory, AWPISHttpSocketConfiguration.TestSettings testSettings)
         {
-            // The caller's culture is saved here because callbacks arrive on other threads. Each
-            // callback copies it back so the resource strings come out in the caller's language.
+            // The caller's cultures are saved here because callbacks arrive on other threads. Each
+            // callback copies them back so the resource strings come out in the caller's language.
             cultureInfo = Thread.CurrentThread.CurrentCulture;
+            uiCultureInfo = Thread.CurrentThread.CurrentUICulture;
 
             UserManagement userManagement = new UserManagement(objectLibraryDirectory);
             userManagement.OnReceivedUserPermissions += new ReceivedUserPermissions(userManagement_OnReceivedUserPermissions);
@@ -56,9 +58,9 @@ namespace SelvoVan.AWPISHttpSocket.AWPISHttpSocket
 
         private void SetThreadCulture()
         {
-            // Both CurrentCulture and CurrentUICulture take the caller's CurrentCulture; the UI
-            // culture is what resource lookups use.
-            Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = cultureInfo;
+            // Each takes the caller's own; the UI culture is what resource lookups use.
+            Thread.CurrentThread.CurrentCulture = cultureInfo;
+            Thread.CurrentThread.CurrentUICulture = uiCultureInfo;
         }
 
         private void userManagement_OnXmlErrorObjectReceived(object sender, XmlErrorObjectEventArgs eventArgs)
