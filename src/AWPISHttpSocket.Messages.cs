@@ -1,4 +1,3 @@
-using System;
 using SelvoVan.CommonClasses;
 using SelvoVan.CommonXmlObjects;
 using SelvoVan.XmlObjectInterfaceVersion1_2;
@@ -24,11 +23,11 @@ namespace SelvoVan.AWPISHttpSocket.AWPISHttpSocket
             }
             else if (xmlObject is XmlErrorObject)
             {
-                EventsHelper.Fire((Delegate)this.onXmlErrorObjectEvent, new object[] { this, new XmlErrorObjectEventArgs((XmlErrorObject)xmlObject) });
+                EventsHelper.Fire(this.onXmlErrorObjectEvent, new object[] { this, new XmlErrorObjectEventArgs((XmlErrorObject)xmlObject) });
             }
             else
             {
-                EventsHelper.Fire((Delegate)this.onReceivedObjectEvent, new object[] { this, new ReceivedObjectEventArgs(xmlObject) });
+                EventsHelper.Fire(this.onReceivedObjectEvent, new object[] { this, new ReceivedObjectEventArgs(xmlObject) });
             }
         }
     }

@@ -61,12 +61,12 @@ namespace SelvoVan.AWPISHttpSocket.AWPISHttpSocket
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                this.onReceivedObjectEvent = (ReceivedObjectEvent)Delegate.Combine((Delegate)this.onReceivedObjectEvent, (Delegate)value);
+                this.onReceivedObjectEvent = (ReceivedObjectEvent)Delegate.Combine(this.onReceivedObjectEvent, value);
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                this.onReceivedObjectEvent = (ReceivedObjectEvent)Delegate.Remove((Delegate)this.onReceivedObjectEvent, (Delegate)value);
+                this.onReceivedObjectEvent = (ReceivedObjectEvent)Delegate.Remove(this.onReceivedObjectEvent, value);
             }
         }
 
@@ -75,12 +75,12 @@ namespace SelvoVan.AWPISHttpSocket.AWPISHttpSocket
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                this.onXmlErrorObjectEvent = (XmlErrorObjectEvent)Delegate.Combine((Delegate)this.onXmlErrorObjectEvent, (Delegate)value);
+                this.onXmlErrorObjectEvent = (XmlErrorObjectEvent)Delegate.Combine(this.onXmlErrorObjectEvent, value);
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                this.onXmlErrorObjectEvent = (XmlErrorObjectEvent)Delegate.Remove((Delegate)this.onXmlErrorObjectEvent, (Delegate)value);
+                this.onXmlErrorObjectEvent = (XmlErrorObjectEvent)Delegate.Remove(this.onXmlErrorObjectEvent, value);
             }
         }
 
@@ -97,12 +97,12 @@ namespace SelvoVan.AWPISHttpSocket.AWPISHttpSocket
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                this.onConnectionEvent = (ConnectionEvent)Delegate.Combine((Delegate)this.onConnectionEvent, (Delegate)value);
+                this.onConnectionEvent = (ConnectionEvent)Delegate.Combine(this.onConnectionEvent, value);
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                this.onConnectionEvent = (ConnectionEvent)Delegate.Remove((Delegate)this.onConnectionEvent, (Delegate)value);
+                this.onConnectionEvent = (ConnectionEvent)Delegate.Remove(this.onConnectionEvent, value);
             }
         }
 
@@ -112,7 +112,7 @@ namespace SelvoVan.AWPISHttpSocket.AWPISHttpSocket
         /// </summary>
         public AWPISHttpSocket(AWPISHttpSocketConfiguration.AWPISHttpSocketConfiguration serverConfiguration)
         {
-            this.Configuration = (AWPIBaseConfiguration)serverConfiguration;
+            this.Configuration = serverConfiguration;
         }
 
         private AWPISHttpSocketConfiguration.AWPISHttpSocketConfiguration awpisHttpSocketConfiguration
@@ -278,12 +278,7 @@ namespace SelvoVan.AWPISHttpSocket.AWPISHttpSocket
                 // detached.
                 this.Stop();
                 this.connectionStatus = ConnectionStatus.ServerConnectionFailed;
-                ConnectionEvent connectionEvent = this.onConnectionEvent;
-                object[] objArray = new object[1];
-                int index = 0;
-                ConnectionEventArgs connectionEventArgs = new ConnectionEventArgs(ConnectionStatus.ServerConnectionFailed);
-                objArray[index] = (object)connectionEventArgs;
-                EventsHelper.Fire((Delegate)connectionEvent, objArray);
+                EventsHelper.Fire(this.onConnectionEvent, new object[] { new ConnectionEventArgs(ConnectionStatus.ServerConnectionFailed) });
                 System.Diagnostics.Trace.WriteLine(iCommandStatus.Message);
             }
         }
@@ -295,12 +290,7 @@ namespace SelvoVan.AWPISHttpSocket.AWPISHttpSocket
         private void reconnectingSocket_OnConnectionEvent(SelvoVan.CommonNetworking.ConnectionEventArgs e)
         {
             this.connectionStatus = e.ConnectionStatus;
-            ConnectionEvent connectionEvent = this.onConnectionEvent;
-            object[] objArray = new object[1];
-            int index = 0;
-            ConnectionEventArgs connectionEventArgs = new ConnectionEventArgs(this.connectionStatus);
-            objArray[index] = (object)connectionEventArgs;
-            EventsHelper.Fire((Delegate)connectionEvent, objArray);
+            EventsHelper.Fire(this.onConnectionEvent, new object[] { new ConnectionEventArgs(this.connectionStatus) });
             if (e.ConnectionStatus == SelvoVan.CommonNetworking.ConnectionStatus.ServerConnectionEnabled)
             {
                 // The timer and mutex are created once, on the first successful connect, so
@@ -317,7 +307,7 @@ namespace SelvoVan.AWPISHttpSocket.AWPISHttpSocket
                 // for reading. It falls back to en-US when the key or the value is absent.
                 Microsoft.Win32.RegistryKey localMachine = Microsoft.Win32.Registry.LocalMachine;
                 localMachine = localMachine.OpenSubKey(@"SOFTWARE\selvovan\Active Alert", false);
-                string languageName = localMachine == null ? "en-US" : localMachine.GetValue("language", (object)"en-US").ToString();
+                string languageName = localMachine == null ? "en-US" : localMachine.GetValue("language", "en-US").ToString();
                 if (localMachine != null)
                 {
                     localMachine.Close();
@@ -343,7 +333,7 @@ namespace SelvoVan.AWPISHttpSocket.AWPISHttpSocket
         {
             // Camera -1 is always sent. Events are requested whenever Alarms is false, and key
             // frames are added only as a suffix to the chosen stream.
-            string data = string.Format(AWPISHttpSocket.ResultsString, (object)-1, awpisHttpSocketConfiguration.ResultsStream.Alarms ? Alarms : Events, awpisHttpSocketConfiguration.ResultsStream.KeyFrames ? ("=:keyframes") : string.Empty);
+            string data = string.Format(AWPISHttpSocket.ResultsString, -1, awpisHttpSocketConfiguration.ResultsStream.Alarms ? Alarms : Events, awpisHttpSocketConfiguration.ResultsStream.KeyFrames ? ("=:keyframes") : string.Empty);
             var hostNameOrAddress = this.reconnectingSocket.HostNameOrAddress;
             System.Diagnostics.Trace.WriteLine(string.Format("{0}: ConnectionString: {1}", hostNameOrAddress, data));
             return data;
