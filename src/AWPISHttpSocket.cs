@@ -213,14 +213,14 @@ namespace SelvoVan.AWPISHttpSocket.AWPISHttpSocket
         {
             get
             {
-                System.DateTime now = System.DateTime.MinValue;
+                System.DateTime keepAliveTime = System.DateTime.MinValue;
                 bool owned = false;
                 try
                 {
                     owned = this.mutexKeepAliveTime.WaitOne(System.TimeSpan.FromSeconds(10.0), false);
                     if (owned)
                     {
-                        now = this.latestKeepAlive;
+                        keepAliveTime = this.latestKeepAlive;
                     }
                     else
                     {
@@ -236,7 +236,7 @@ namespace SelvoVan.AWPISHttpSocket.AWPISHttpSocket
                         this.mutexKeepAliveTime.ReleaseMutex();
                     }
                 }
-                return now;
+                return keepAliveTime;
             }
             set
             {
@@ -305,12 +305,11 @@ namespace SelvoVan.AWPISHttpSocket.AWPISHttpSocket
                 this.keepAliveMonitorTimer.Start();
                 // The Accept-Language value comes from the registry "language" entry, opened only
                 // for reading. It falls back to en-US when the key or the value is absent.
-                Microsoft.Win32.RegistryKey localMachine = Microsoft.Win32.Registry.LocalMachine;
-                localMachine = localMachine.OpenSubKey(@"SOFTWARE\selvovan\Active Alert", false);
-                string languageName = localMachine == null ? "en-US" : localMachine.GetValue("language", "en-US").ToString();
-                if (localMachine != null)
+                Microsoft.Win32.RegistryKey activeAlertKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\selvovan\Active Alert", false);
+                string languageName = activeAlertKey == null ? "en-US" : activeAlertKey.GetValue("language", "en-US").ToString();
+                if (activeAlertKey != null)
                 {
-                    localMachine.Close();
+                    activeAlertKey.Close();
                 }
                 // Header lines end in CRLF and a blank line closes the request. The authorization
                 // line is built for the server host, not for the local machine name sent as Host.
@@ -333,7 +332,7 @@ namespace SelvoVan.AWPISHttpSocket.AWPISHttpSocket
         {
             // Camera -1 is always sent. Events are requested whenever Alarms is false, and key
             // frames are added only as a suffix to the chosen stream.
-            string data = string.Format(AWPISHttpSocket.ResultsString, -1, awpisHttpSocketConfiguration.ResultsStream.Alarms ? Alarms : Events, awpisHttpSocketConfiguration.ResultsStream.KeyFrames ? ("=:keyframes") : string.Empty);
+            string data = string.Format(AWPISHttpSocket.ResultsString, -1, awpisHttpSocketConfiguration.ResultsStream.Alarms ? Alarms : Events, awpisHttpSocketConfiguration.ResultsStream.KeyFrames ? KeyFrames : string.Empty);
             var hostNameOrAddress = this.reconnectingSocket.HostNameOrAddress;
             System.Diagnostics.Trace.WriteLine(string.Format("{0}: ConnectionString: {1}", hostNameOrAddress, data));
             return data;

@@ -30,9 +30,9 @@ namespace SelvoVan.AWPISHttpSocket.AWPISHttpSocket
         /// </summary>
         public override AWPIBase CreateObject()
         {
-            AWPISHttpSocketConfiguration.AWPISHttpSocketConfiguration awpiInstallerConfiguration = 
+            AWPISHttpSocketConfiguration.AWPISHttpSocketConfiguration serverConfiguration = 
                 new AWPISHttpSocketConfiguration.AWPISHttpSocketConfiguration();
-            return new AWPISHttpSocket(awpiInstallerConfiguration);
+            return new AWPISHttpSocket(serverConfiguration);
 
         }
 
