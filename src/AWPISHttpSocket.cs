@@ -151,10 +151,9 @@ namespace SelvoVan.AWPISHttpSocket.AWPISHttpSocket
         /// </summary>
         private void keepAliveMonitorTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-			var hostNameOrAddress = this.reconnectingSocket.HostNameOrAddress;
 			if (this.LatestKeepAlive + TimeSpan.FromSeconds(30.0) < System.DateTime.Now)
 			{
-				System.Diagnostics.Trace.WriteLine(string.Format("{0}: No keep alives received for 30 seconds - restarting socket", hostNameOrAddress));
+				System.Diagnostics.Trace.WriteLine(string.Format("{0}: No keep alives received for 30 seconds - restarting socket", this.reconnectingSocket.HostNameOrAddress));
 				// Resetting the time before restarting keeps the next tick from restarting again
 				// while the new connection is still coming up.
 				this.latestKeepAlive = System.DateTime.Now;
@@ -224,8 +223,7 @@ namespace SelvoVan.AWPISHttpSocket.AWPISHttpSocket
                     }
                     else
                     {
-                        var hostNameOrAddress = this.reconnectingSocket.HostNameOrAddress;
-                        System.Diagnostics.Trace.WriteLine(string.Format("{0}: LatestKeepAlive prop mutex timeout was not released", hostNameOrAddress));
+                        System.Diagnostics.Trace.WriteLine(string.Format("{0}: LatestKeepAlive prop mutex timeout was not released", this.reconnectingSocket.HostNameOrAddress));
                     }
                 }
                 finally
@@ -247,13 +245,11 @@ namespace SelvoVan.AWPISHttpSocket.AWPISHttpSocket
                     if (owned)
                     {
                         this.latestKeepAlive = value;
-                        var hostNameOrAddress = this.reconnectingSocket.HostNameOrAddress;
-                        System.Diagnostics.Trace.WriteLine(string.Format("Updated keepAlive of {0} at {1}", hostNameOrAddress, this.latestKeepAlive.ToString("MM/dd/yyyy HH:mm:ss.fff")));
+                        System.Diagnostics.Trace.WriteLine(string.Format("Updated keepAlive of {0} at {1}", this.reconnectingSocket.HostNameOrAddress, this.latestKeepAlive.ToString("MM/dd/yyyy HH:mm:ss.fff")));
                     }
                     else
                     {
-                        var hostNameOrAddress = this.reconnectingSocket.HostNameOrAddress;
-                        System.Diagnostics.Trace.WriteLine(string.Format("{0}: LatestKeepAlive prop mutex timeout was not released", hostNameOrAddress));
+                        System.Diagnostics.Trace.WriteLine(string.Format("{0}: LatestKeepAlive prop mutex timeout was not released", this.reconnectingSocket.HostNameOrAddress));
                     }
                 }
                 finally
@@ -333,8 +329,7 @@ namespace SelvoVan.AWPISHttpSocket.AWPISHttpSocket
             // Camera -1 is always sent. Events are requested whenever Alarms is false, and key
             // frames are added only as a suffix to the chosen stream.
             string data = string.Format(AWPISHttpSocket.ResultsString, -1, awpisHttpSocketConfiguration.ResultsStream.Alarms ? Alarms : Events, awpisHttpSocketConfiguration.ResultsStream.KeyFrames ? KeyFrames : string.Empty);
-            var hostNameOrAddress = this.reconnectingSocket.HostNameOrAddress;
-            System.Diagnostics.Trace.WriteLine(string.Format("{0}: ConnectionString: {1}", hostNameOrAddress, data));
+            System.Diagnostics.Trace.WriteLine(string.Format("{0}: ConnectionString: {1}", this.reconnectingSocket.HostNameOrAddress, data));
             return data;
         }
 
